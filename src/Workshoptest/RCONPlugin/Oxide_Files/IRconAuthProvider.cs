@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace RCONPlugin
+{
+    public interface IRconAuthProvider
+    {
+        bool Validate(string password, IPEndPoint source);
+    }
+}
