@@ -138,7 +138,7 @@ namespace RCONPlugin
                 return false; // minimum size is 10 bytes, could be more
             }
 
-            if (size < data.Length)
+            if (size + 4 < data.Length)
             {
                 return false; // has trailing data
             }
