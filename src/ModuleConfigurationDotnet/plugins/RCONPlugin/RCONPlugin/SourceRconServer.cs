@@ -114,7 +114,15 @@ namespace RCONPlugin
 
         private void HandleNextClient(IAsyncResult result)
         {
-            TcpClient client = (result.AsyncState as TcpListener).EndAcceptTcpClient(result);
+            TcpClient client;
+            try
+            {
+                client = (result.AsyncState as TcpListener).EndAcceptTcpClient(result);
+            }
+            catch (Exception) when (!listening || result.AsyncState != tcp)
+            {
+                return; // the listener was stopped
+            }
 
             NetworkStream originalStream = client.GetStream();
             Stream stream = originalStream;
