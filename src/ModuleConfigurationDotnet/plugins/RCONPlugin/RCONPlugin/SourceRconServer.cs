@@ -259,9 +259,8 @@ namespace RCONPlugin
         {
             SslStream CryptoStream = new SslStream(OriginalStream, true);
             X509Certificate certificate = new X509Certificate(RCONSCertificatePath, RCONSCertificatePassword);
-            CryptoStream.AuthenticateAsServer(certificate);
-
             session.Upgrade(CryptoStream);
+            CryptoStream.AuthenticateAsServer(certificate);
 
             return CryptoStream;
         }
