@@ -41,8 +41,6 @@ namespace RCONPlugin
         public Task<bool> Connect(string hostname, int port, bool useSSL = false)
         {
             UseSSL = useSSL;
-            lastHost = hostname;
-            lastPort = port;
             Host = hostname;
             Port = port;
             return Connect(hostname, port);
@@ -62,6 +60,8 @@ namespace RCONPlugin
                 Utilities.DefaultLogger.Debug("RCON Waiting for semaphore...");
             }
             await ConnectSemaphore.WaitAsync();
+            lastHost = hostname;
+            lastPort = port;
             PacketQueue = new ConcurrentDictionary<int, EventHandler<SourceRconPacket>>();
 
             Utilities.DefaultLogger.Debug($"Source RCON connecting to {hostname}:{port}...");
