@@ -146,7 +146,7 @@ namespace RCONPlugin
                 byte[] packetLen = new byte[4];
                 try
                 {
-                    await stream?.ReadAsync(packetLen, 0, 4);
+                    await stream.ReadAtLeastAsync(packetLen, 4, false);
                 }
                 catch (ObjectDisposedException)
                 {
@@ -174,7 +174,7 @@ namespace RCONPlugin
                 byte[] data = new byte[PacketBodyLength];
                 try
                 {
-                    await stream?.ReadAsync(data, 0, PacketBodyLength);
+                    await stream.ReadAtLeastAsync(data, PacketBodyLength, false);
                 }
                 catch
                 {
