@@ -39,7 +39,13 @@ namespace RCONPlugin
                 {
                     try
                     {
-                        RConDataRecieved?.InvokeSafe(this, new TelnetRconPacket(await sr.ReadLineAsync()));
+                        string line = await sr.ReadLineAsync();
+                        if (line == null)
+                        {
+                            Disconnect(); // the console closed the connection
+                            break;
+                        }
+                        RConDataRecieved?.InvokeSafe(this, new TelnetRconPacket(line));
                     }
                     catch
                     {
