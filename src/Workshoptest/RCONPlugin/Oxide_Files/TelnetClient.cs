@@ -142,7 +142,15 @@ namespace RCONPlugin
             listening = true;
             while (listening)
             {
-                var sender = await listener.ReceiveAsync();
+                UdpReceiveResult sender;
+                try
+                {
+                    sender = await listener.ReceiveAsync();
+                }
+                catch
+                {
+                    break; // the logger was disposed
+                }
                 var message = new LogPacket(sender.Buffer);
                 MessageReceived?.InvokeSafe(this, message.Message.Trim());
             }
