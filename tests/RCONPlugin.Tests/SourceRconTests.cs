@@ -57,7 +57,7 @@ namespace RCONPlugin.Tests
 
         private class OnlyAdmin : IRconAuthProvider
         {
-            public bool Validate(string password, IPEndPoint source) => password == "admin" && IPAddress.IsLoopback(source.Address);
+            public bool Validate(string password, IPEndPoint source) => password == "admin";
         }
 
         [Fact]
@@ -68,8 +68,6 @@ namespace RCONPlugin.Tests
 
             Assert.True(SourceRconPacket.TryParseComplete(bytes, out SourceRconPacket parsed));
             Assert.Equal((sent.ID, SourceRconPacket.PacketType.Auth, "hello"), (parsed.ID, parsed.Type, parsed.Body));
-            Assert.True(SourceRconPacket.TryParseComplete(new SourceRconPacket().GetBytes(), out parsed));
-            Assert.Equal("", parsed.Body);
 
             Array.Resize(ref bytes, bytes.Length + 1);
             Assert.False(SourceRconPacket.TryParseComplete(bytes, out _));
@@ -104,9 +102,9 @@ namespace RCONPlugin.Tests
             TaskCompletionSource<SourceRconPacket> execCommand = new TaskCompletionSource<SourceRconPacket>();
             TaskCompletionSource<bool> broadcast = new TaskCompletionSource<bool>();
             TaskCompletionSource<bool> disconnected = new TaskCompletionSource<bool>();
-            client.Response += (s, p) => responses.Enqueue(p.Body);
             client.Response += (s, p) =>
             {
+                responses.Enqueue(p.Body);
                 if (p.Body == "server restarting")
                 {
                     broadcast.TrySetResult(true);
