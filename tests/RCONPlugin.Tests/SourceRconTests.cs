@@ -71,6 +71,8 @@ namespace RCONPlugin.Tests
 
             Array.Resize(ref bytes, bytes.Length + 1);
             Assert.False(SourceRconPacket.TryParseComplete(bytes, out _));
+            Array.Resize(ref bytes, bytes.Length - 2);
+            Assert.False(SourceRconPacket.TryParseComplete(bytes, out _));
             Assert.False(SourceRconPacket.TryParseComplete(new byte[9], out _));
             Assert.False(SourceRconPacket.TryParse(new byte[0], out _));
         }

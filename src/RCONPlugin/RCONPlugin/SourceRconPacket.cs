@@ -138,9 +138,9 @@ namespace RCONPlugin
                 return false; // minimum size is 10 bytes, could be more
             }
 
-            if (size + 4 < data.Length)
+            if (size + 4 != data.Length)
             {
-                return false; // has trailing data
+                return false; // has trailing data, or is cut short
             }
 
             return TryParse(data.Skip(4).ToArray(), out packet);
