@@ -145,7 +145,7 @@ namespace RCONPlugin.Tests
             client.RConDisconnected += (s, e) => disconnected.TrySetResult(true);
 
             Assert.True(await client.Connect("127.0.0.1", server.Port));
-            await client.SendMessage("status");
+            Assert.Null(await client.SendMessage(new SourceRconPacket("status")).WaitAsync(Timeout));
             Assert.True(await disconnected.Task.WaitAsync(Timeout));
             Assert.False(executed);
             server.Stop();
@@ -178,17 +178,48 @@ namespace RCONPlugin.Tests
         }
 
         [Fact]
-        public async Task AutoReconnect_ReturnsToTheLastHostAndPort()
+        public async Task Drops_AreReconnectedToTheLastHostAndPortAndEndAPendingCommand()
         {
             TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
             peer.Start();
+            int port = ((IPEndPoint)peer.LocalEndpoint).Port;
             SourceRconClient client = new SourceRconClient { AutoReconnect = true };
+            int disconnects = 0;
+            client.RConDisconnected += (s, e) => Interlocked.Increment(ref disconnects);
+            async Task<TcpClient> Accept()
+            {
+                TcpClient accepted = await peer.AcceptTcpClientAsync().WaitAsync(Timeout);
+                SpinWait.SpinUntil(() => client.Connected, Timeout); // the client's side of the connect completes
+                await Task.Delay(100);
+                return accepted;
+            }
+            Task<TcpClient> ResetAndAccept(TcpClient connection)
+            {
+                connection.LingerState = new LingerOption(true, 0);
+                connection.Client.Close(); // a reset, not a shutdown
+                return Accept();
+            }
 
-            Assert.True(await client.Connect("127.0.0.1", ((IPEndPoint)peer.LocalEndpoint).Port));
-            TcpClient first = await peer.AcceptTcpClientAsync().WaitAsync(Timeout);
-            first.LingerState = new LingerOption(true, 0);
-            first.Client.Close(); // a reset, not a shutdown
-            using TcpClient second = await peer.AcceptTcpClientAsync().WaitAsync(Timeout);
+            Assert.True(await client.Connect("127.0.0.1", port));
+            TcpClient connection = await ResetAndAccept(await Accept());
+            connection.GetStream().Write(new byte[] { 14, 0, 0, 0, 1 }); // a packet that the reset cuts
+            await Task.Delay(100);
+            connection = await ResetAndAccept(connection);
+            Assert.Equal(2, disconnects);
+            client.Disconnect();
+            Assert.True(await client.Connect("127.0.0.1", port));
+            connection = await Accept();
+            Assert.True(client.Connected);
+            client.AutoReconnect = true;
+            connection = await ResetAndAccept(connection);
+
+            Task<SourceRconPacket> pending = client.SendMessage(new SourceRconPacket("status"));
+            using (connection)
+            {
+                SourceRconPacket command = ReadPacket(connection.GetStream());
+                connection.GetStream().Write(new SourceRconPacket { ID = command.ID, Body = "ran: status" }.GetBytes(), 0, 16);
+            }
+            Assert.Null(await pending.WaitAsync(Timeout)); // the reply was cut short
             peer.Stop();
         }
 
@@ -257,7 +288,7 @@ namespace RCONPlugin.Tests
             Assert.True(await client.Connect("127.0.0.1", server.Port));
             Task<bool> plainLogin = client.Login("changeme");
             Assert.True(await disconnected.Task.WaitAsync(Timeout));
-            Assert.False(plainLogin.IsCompleted);
+            Assert.False(await plainLogin.WaitAsync(Timeout));
             server.Stop();
             File.Delete(certificatePath);
         }

@@ -37,6 +37,7 @@ namespace RCONPlugin
         private bool UseSSL;
         private string lastHost;
         private int lastPort;
+        private Task reading;
 
         public Task<bool> Connect(string hostname, int port, bool useSSL = false)
         {
@@ -62,6 +63,7 @@ namespace RCONPlugin
             await ConnectSemaphore.WaitAsync();
             lastHost = hostname;
             lastPort = port;
+            Disconnecting = false;
             PacketQueue = new ConcurrentDictionary<int, EventHandler<SourceRconPacket>>();
 
             Utilities.DefaultLogger.Debug($"Source RCON connecting to {hostname}:{port}...");
@@ -88,7 +90,7 @@ namespace RCONPlugin
 
             try
             {
-                ReadSocket();
+                reading = ReadSocket();
             }
             catch { return false; }
             finally
@@ -124,6 +126,7 @@ namespace RCONPlugin
             if (!Disconnecting && AutoReconnect)
             {
                 Disconnect();
+                AutoReconnect = true; // Disconnect cleared it
                 Disconnecting = false;
 
                 Utilities.DefaultLogger.Info("RCON disconnected mid-session, reconneting...");
@@ -133,12 +136,13 @@ namespace RCONPlugin
 
         private const int MaxPacketLen = 0x40000; // 262144 Bytes
 
-        private async void ReadSocket()
+        private async Task ReadSocket()
         {
             if (stream == null)
             {
                 return;
             }
+            TcpClient readingClient = client;
             while (client.Connected)
             {
                 if (stream == null) return;
@@ -156,8 +160,13 @@ namespace RCONPlugin
                 catch
                 {
                     //invalid read, possibly terminated socket
+                    if (client != readingClient)
+                    {
+                        return; // Disconnect closed it, and may have connected anew
+                    }
                     client.Close();
                     client = new TcpClient();
+                    RConDisconnected?.InvokeSafe(this, EventArgs.Empty);
 
                     Reconnect();
 
@@ -174,11 +183,21 @@ namespace RCONPlugin
                 byte[] data = new byte[PacketBodyLength];
                 try
                 {
-                    await stream.ReadAtLeastAsync(data, PacketBodyLength, false);
+                    if (await stream.ReadAtLeastAsync(data, PacketBodyLength, false) < PacketBodyLength)
+                    {
+                        break; // the stream ended inside the packet
+                    }
                 }
                 catch
                 {
                     //invalid read, possibly terminated socket
+                    if (client != readingClient)
+                    {
+                        return; // Disconnect closed it, and may have connected anew
+                    }
+                    client.Close();
+                    client = new TcpClient();
+                    RConDisconnected?.InvokeSafe(this, EventArgs.Empty);
                     Reconnect();
 
                     return;
@@ -276,7 +295,8 @@ namespace RCONPlugin
                 return null;
             }
 
-            return await tcs.Task;
+            await Task.WhenAny(tcs.Task, reading); // the connection can end before the response comes
+            return tcs.Task.IsCompleted ? tcs.Task.Result : null;
         }
 
 
@@ -305,7 +325,8 @@ namespace RCONPlugin
 
             await SendPacket(data);
 
-            return await tcs.Task;
+            await Task.WhenAny(tcs.Task, reading); // the connection can end before the response comes
+            return tcs.Task.IsCompleted ? tcs.Task.Result : null;
         }
 
         public Task<bool> Login()
@@ -322,7 +343,7 @@ namespace RCONPlugin
             SourceRconPacket loginPacket = new SourceRconPacket { Type = SourceRconPacket.PacketType.Auth, Body = password, ID = 0 };
             //AlternateID is -1 as Source's authentication covers a broken implementation in it's own protocol
             SourceRconPacket response = await SendMismatchedMessage(loginPacket, -1);
-            return response.ID == loginPacket.ID;
+            return response?.ID == loginPacket.ID;
         }
     }
 }
