@@ -42,6 +42,18 @@ namespace RCONPlugin.Tests
             Assert.True(await disconnected.Task.WaitAsync(Timeout));
             Assert.Equal(new[] { "2 players", "alice" }, lines);
             Assert.False(client.Connected);
+
+            Assert.True(await client.Connect("127.0.0.1", ((IPEndPoint)console.LocalEndpoint).Port));
+            using TcpClient second = await console.AcceptTcpClientAsync().WaitAsync(Timeout);
+            client.Disconnect();
+            Assert.True(await client.Connect("127.0.0.1", ((IPEndPoint)console.LocalEndpoint).Port));
+            using TcpClient third = await console.AcceptTcpClientAsync().WaitAsync(Timeout);
+            await Task.Delay(300); // the first read loop ends
+            Assert.True(client.Connected);
+            disconnected = new TaskCompletionSource<bool>();
+            third.LingerState = new LingerOption(true, 0);
+            third.Client.Close(); // a reset, not a shutdown
+            Assert.True(await disconnected.Task.WaitAsync(Timeout));
             console.Stop();
         }
 

@@ -33,6 +33,7 @@ namespace RCONPlugin
         }
         async void WaitForInput()
         {
+            TcpClient readingClient = Client;
             using (StreamReader sr = new StreamReader(stream))
             {
                 while (Connected)
@@ -49,8 +50,13 @@ namespace RCONPlugin
                     }
                     catch
                     {
-                        Client.Close();
-                        Client = new TcpClient();
+                        if (Client == readingClient) // else Disconnect closed it, and may have connected anew
+                        {
+                            Client.Close();
+                            Client = new TcpClient();
+                            RConDisconnected?.InvokeSafe(this, EventArgs.Empty);
+                        }
+                        break;
                     }
                 }
             }
