@@ -92,6 +92,15 @@ namespace RCONPlugin.Tests
             Assert.True(await disconnected.Task.WaitAsync(Timeout));
             Assert.False(client.Connected);
             await closing.WaitAsync(Timeout);
+
+            connecting = client.Connect("127.0.0.1", port);
+            HttpListenerContext context = await listener.GetContextAsync().WaitAsync(Timeout);
+            await context.AcceptWebSocketAsync(null);
+            Assert.True(await connecting.WaitAsync(Timeout));
+            Task<HttpListenerContext> next = listener.GetContextAsync();
+            context.Response.Abort(); // the connection breaks
+            await Task.Delay(1500);
+            Assert.False(next.IsCompleted); // no reconnect without AutoReconnect
         }
 
         [Fact]

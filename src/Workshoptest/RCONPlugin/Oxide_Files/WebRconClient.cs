@@ -56,7 +56,8 @@ namespace RCONPlugin
                 }
                 catch
                 {
-                    if (!ShuttingDown) await Task.Delay(1000);
+                    if (ShuttingDown || !AutoReconnect) break;
+                    await Task.Delay(1000);
                     Reconnect();
                 }
             }
