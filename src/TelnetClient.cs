@@ -148,16 +148,16 @@ namespace RCONPlugin
             listening = true;
             while (listening)
             {
-                UdpReceiveResult sender;
+                UdpReceiveResult received;
                 try
                 {
-                    sender = await listener.ReceiveAsync();
+                    received = await listener.ReceiveAsync();
                 }
                 catch
                 {
                     break; // the logger was disposed
                 }
-                var message = new LogPacket(sender.Buffer);
+                var message = new LogPacket(received.Buffer);
                 MessageReceived?.InvokeSafe(this, message.Message.Trim());
             }
         }
